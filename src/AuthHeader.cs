@@ -1,0 +1,10 @@
+using System.Web.Services.Protocols;
+
+namespace RenroRa
+{
+    public class AuthHeader : SoapHeader
+    {
+        public string UserName;
+        public string Password;
+    }
+}
