@@ -43,7 +43,7 @@ http {
 EON
 fastcgi-mono-server4 /applications=/:$PWD/src/ /socket=tcp:127.0.0.1:9001 > $RUN/mono.log 2>&1 &
 nginx -c $RUN/nginx.conf &
-until curl -sf -o /dev/null http://127.0.0.1:8080/Service1.asmx; do sleep 1; done
+for i in $(seq 120); do curl -sf -o /dev/null http://127.0.0.1:8080/Service1.asmx && break; sleep 1; done
 echo "Service at http://127.0.0.1:8080/Service1.asmx"
 if [ "$1" = test ]; then
     $PSQL -d renrora -f tests/seed.sql

@@ -50,7 +50,7 @@ class Session(Stream stream, NpgsqlDataSource db)
                 catch (Exception ex) when (ex is not IOException)
                 {
                     o.SetLength(0);
-                    Error(ex.Message);
+                    Error(ex is PostgresException pg ? pg.MessageText : ex.Message);
                     Done(0xFE, 0x02, 0);
                 }
             }
