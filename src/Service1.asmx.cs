@@ -632,7 +632,7 @@ namespace RenroRa
                 cmd.Dispose();
                 cnn.Close();
 
-                Fis f = new Fis();
+                global::RenroRa.Fis f = new global::RenroRa.Fis();
                 DataRow dr = dt0.Rows[0];
 
                 f.CARIKODU = dr["CARIKODU"].ToString();
@@ -643,7 +643,7 @@ namespace RenroRa
 
                 foreach (DataRow item in dt1.Rows)
                 {
-                    f.ROWS.Add(new Row()
+                    f.ROWS.Add(new global::RenroRa.Row()
                     {
                         PLUNO = Convert.ToInt32(item["PLUNO"]),
                         BARKOD = item["BARKOD"].ToString(),

@@ -5,7 +5,8 @@
 // function's default applies. The one rule that tells the two kinds of procedure apart, as in db/:
 // a function that RETURNS TABLE (or SETOF) gives its rows as one result set; one that RETURNS integer gives
 // its value as the return status; any other just runs. sp_executesql runs its SQL text on PostgreSQL, with the
-// table hint WITH (NOLOCK) dropped. Column names go back in upper case, as the service reads them.
+// table hint WITH (NOLOCK) dropped. Column names go back in upper case, as the service reads them. A session
+// keeps no state, so the reset flag of a pooled connection's packets needs nothing.
 // Settings (environment): RENRORA_TDS_PORT (1433) and RENRORA_PG (the Npgsql connection string).
 using System.Net;
 using System.Net.Sockets;
@@ -156,7 +157,7 @@ class Session(Stream stream, NpgsqlDataSource db)
             foreach (var a in args) cmd.Parameters.AddWithValue(a.Value);
             cmd.CommandText = (rows ? "SELECT * FROM " : "SELECT ") + call;
             if (rows) Rows(cmd);
-            else if (result == "integer") status = Convert.ToInt32(cmd.ExecuteScalar() is int n ? n : 0);
+            else if (result == "integer") status = cmd.ExecuteScalar() is int n ? n : 0;
             else cmd.ExecuteNonQuery();
         }
         Token(0x79, BitConverter.GetBytes(status), false);
