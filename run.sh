@@ -18,8 +18,8 @@ if [ -z "$($PSQL -Atc "SELECT 1 FROM pg_database WHERE datname = 'renrora'")" ];
     $PSQL -c "CREATE DATABASE renrora"
     $PSQL -d renrora -f db/renrora.sql
 fi
-dotnet build src/RenroRa.csproj -v q -nologo >/dev/null
-dotnet build stubs/SqlServer -v q -nologo >/dev/null
+dotnet build src/RenroRa.csproj -v q -nologo
+dotnet build stubs/SqlServer -v q -nologo
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll &
 cat > $RUN/nginx.conf <<EON
 daemon off;

@@ -48,6 +48,7 @@ public class StoreTests
     {
         Assert.Equal("OK", Soap.Call("HEDIYE_CEK_EKLE", ("KasaNo", 1), ("CekNo", "H1"), ("CariAdi", "Ayşe Öz"), ("Tutar", 25)));
         Assert.Equal("25", Soap.Call("HEDIYE_CEK_KONTROL", ("CEKNO", "H1")));
+        Assert.StartsWith("HATA : System.Data.SqlClient.SqlException", Soap.Call("HEDIYE_CEK_EKLE", ("KasaNo", 1), ("CekNo", "H1"), ("CariAdi", "x"), ("Tutar", 5)));
         Assert.Equal("OK", Soap.Call("HEDIYE_CEK_INSERT", ("KasaNo", 2), ("Tarih", new DateTime(2026, 12, 13, 12, 0, 0)),
             ("BelgeKodu", "F5"), ("Tutar", 25), ("CekNo", "H1")));
         Assert.Equal("DAHA ÖNCE KULLANLMIŞ", Soap.Call("HEDIYE_CEK_KONTROL", ("CEKNO", "H1")));
