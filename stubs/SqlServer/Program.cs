@@ -71,7 +71,6 @@ class Session(Stream stream, NpgsqlDataSource db)
             msg.Write(body);
         } while ((h[1] & 1) == 0);
         m = msg.ToArray();
-        p = 0;
         return h[0];
     }
 
