@@ -19,7 +19,7 @@ namespace RenroRa
 
         public bool HeaderControl()
         {
-            if (Header.UserName == "SERVICE_USER_PLACEHOLDER" && Header.Password == "SERVICE_PASSWORD_PLACEHOLDER")
+            if (Header != null && Header.UserName == "SERVICE_USER_PLACEHOLDER" && Header.Password == "SERVICE_PASSWORD_PLACEHOLDER")
                 return true;
             else
                 return false;
@@ -109,8 +109,9 @@ namespace RenroRa
                 cmd.Dispose();
                 cnn.Close();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                sResult = "HATA : " + ex.Message;
                 cnn.Close();
 
             }
@@ -195,8 +196,9 @@ namespace RenroRa
                 cnn.Close();
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                sResult = "HATA : " + ex.Message;
                 cnn.Close();
 
             }
@@ -230,8 +232,8 @@ namespace RenroRa
                 cnn.Open();
 
                 SqlDataReader sr = cmd.ExecuteReader();
-                sr.Read();
-                sResult = sr["DATA"].ToString();
+                if (sr.Read())
+                    sResult = sr["DATA"].ToString();
 
 
                 sr.Close();
@@ -242,6 +244,7 @@ namespace RenroRa
             }
             catch (Exception ex)
             {
+                sResult = "HATA : " + ex.Message;
                 cnn.Close();
             }
 
@@ -276,8 +279,8 @@ namespace RenroRa
 
 
                 SqlDataReader sr = cmd.ExecuteReader();
-                sr.Read();
-                sResult = sr["DATA"].ToString();
+                if (sr.Read())
+                    sResult = sr["DATA"].ToString();
 
 
                 sr.Close();
@@ -288,6 +291,7 @@ namespace RenroRa
             }
             catch (Exception ex)
             {
+                sResult = "HATA : " + ex.Message;
                 cnn.Close();
             }
 
@@ -793,6 +797,7 @@ namespace RenroRa
             }
             catch (Exception ex)
             {
+                cnn.Close();
                 return "Hata : " + ex.Message.ToString();
             }
 
@@ -863,6 +868,7 @@ namespace RenroRa
             {
                 comp.Dispose();
                 cnp.Close();
+                return bytes;
             }
 
             string TEMPPATH = ConfigurationManager.AppSettings["PATHMESAJ"].ToString() + "TEMP";
@@ -888,7 +894,7 @@ namespace RenroRa
 
                 File.Delete(target);
 
-                if (MESAJNO.Length > 3)
+                if (MESAJNO != null && MESAJNO.Length > 3)
                     if (MESAJNO.Substring(0, 4) == "6666")
                     {
                         path   = ConfigurationManager.AppSettings["PATHMESAJ"].ToString() + "GALRAVIA.zip";
@@ -974,6 +980,7 @@ namespace RenroRa
             {
                 comp.Dispose();
                 cnp.Close();
+                return "HATA : " + ex.Message;
             }
 
             string path = PATHMESAJ + "MESAJ." + KASAKODU.PadLeft(3, '0');
