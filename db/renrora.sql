@@ -15,7 +15,7 @@ CREATE FUNCTION SP_CARI_PUAN_HAREKET_GALRAVIA_INSERT(KASANO int, CARIKODU varcha
 CREATE FUNCTION SP_CARI_PUAN_GALRAVIA(CARIKODU varchar) RETURNS integer LANGUAGE sql AS $$
     SELECT COALESCE(SUM(PUAN), 0)::int FROM TBL_CARI_PUAN_HAREKET WHERE CARIKODU = $1 $$;
 
--- Customers, their account movements and limits (jobs 3 to 7)
+-- Customers, their account movements and limits
 
 CREATE SEQUENCE SQ_CARIKODU;
 
@@ -119,7 +119,7 @@ CREATE FUNCTION SP_CARI_HAREKET_DETAY_GALRAVIA_REPORT(BELGEID int, HAREKETTIPID 
 CREATE FUNCTION SP_CARI_SOSYAL_KART_REPORT(CARIKODU varchar) RETURNS SETOF TBL_CARI_SOSYAL_KART_HAREKET LANGUAGE sql AS $$
     SELECT * FROM TBL_CARI_SOSYAL_KART_HAREKET WHERE CARIKODU = $1 ORDER BY TARIH, ID $$;
 
--- E-invoices waiting to be sent (job 8)
+-- E-invoices waiting to be sent
 
 CREATE TABLE TBL_EFATURA_SEND (
     ID serial PRIMARY KEY, BELGEKODU varchar(20), BELGETARIHI timestamp, TUTAR float8, VKN varchar(15),
@@ -133,7 +133,7 @@ CREATE FUNCTION SP_EFATURA_SEND_GALRAVIA_MANAGER_INSERT(BELGEKODU varchar, BELGE
         CARIEMAIL, EARSIV)
     VALUES ($1, $2, $3, $4, $5, $6, $7, $8, $9, $10, $11) $$;
 
--- Receipts of the tills (job 9)
+-- Receipts of the tills
 
 CREATE TABLE TBL_FIS_MAIN (
     ID bigserial PRIMARY KEY, KASAKODU varchar(20), BELGETARIHI timestamp, CARIKODU varchar(20),
@@ -149,7 +149,7 @@ CREATE FUNCTION SP_FIS_MAIN_KASA_LIST(KASAKODU varchar, BELGETARIHI timestamp) R
 CREATE FUNCTION SP_FIS_DETAY_KASA_LIST(FISID bigint) RETURNS SETOF TBL_FIS_DETAY LANGUAGE sql AS $$
     SELECT * FROM TBL_FIS_DETAY WHERE FISID = $1 ORDER BY SATIRNO $$;
 
--- Tills and their message folders (job 10); dbo.ZL left-pads a value with zeros to n characters
+-- Tills and their message folders; dbo.ZL left-pads a value with zeros to n characters
 
 CREATE TABLE TBL_KASA_MAIN (ID serial PRIMARY KEY, KASAKODU varchar(10) UNIQUE, PATHMESAJ varchar(255));
 
@@ -157,7 +157,7 @@ CREATE SCHEMA dbo;
 
 CREATE FUNCTION dbo.ZL(VALUE varchar, N int) RETURNS varchar LANGUAGE sql AS $$ SELECT lpad($1, $2, '0') $$;
 
--- Shopping vouchers, which come from the back office, and their uses (job 11)
+-- Shopping vouchers, which come from the back office, and their uses
 
 CREATE TABLE TBL_ALISVERIS_CEK (
     ID serial PRIMARY KEY, CEKNO varchar(50) UNIQUE, CEKTUTARI float8, AKTIF boolean NOT NULL DEFAULT true);
@@ -178,7 +178,7 @@ CREATE FUNCTION SP_ALISVERIS_CEK_HAREKETLERI_GALRAVIA_INSERT(KASANO int, CEKNO v
     INSERT INTO TBL_ALISVERIS_CEK_HAREKETLERI (KASANO, CEKNO, FISNO, TUTAR, FISTUTARI, SUBEADI, CARIKODU)
     VALUES ($1, $2, $3, $4, $5, $6, $7) $$;
 
--- Gift vouchers (job 12)
+-- Gift vouchers
 
 CREATE TABLE TBL_HEDIYE_CEK (
     ID serial PRIMARY KEY, KASANO int, CEKNO varchar(20) UNIQUE, CEKTUTARI float8, ACIKLAMA varchar(4000),
@@ -198,7 +198,7 @@ CREATE FUNCTION SP_HEDIYE_CEK_GALRAVIA_UPDATE(KASANO int, CEKNO varchar, KULLANI
         KULLANILANTUTAR = $5, KULLANIMACIKLAMA = $6
     WHERE CEKNO = $2 $$;
 
--- Order requests and a depot's orders, which come from the back office (jobs 13 and 14)
+-- Order requests and a depot's orders, which come from the back office
 
 CREATE TABLE TBL_SIPARIS_TALEP_MAIN (
     ID bigserial PRIMARY KEY, BELGEKODU varchar(20), SIPTYPE int NOT NULL DEFAULT 0, TARIH timestamp,
@@ -237,7 +237,7 @@ CREATE FUNCTION SP_SIPARIS_DETAY_GALRAVIA_LIST(BELGEID int) RETURNS SETOF TBL_SI
 CREATE FUNCTION SP_SIPARIS_MAIN_GALRAVIA_UPDATE(ID int, DURUMU varchar) RETURNS void LANGUAGE sql AS $$
     UPDATE TBL_SIPARIS_MAIN SET DURUMU = $2 WHERE ID = $1 $$;
 
--- Items and their stock movements, from the back office (job 15); MIKTAR is positive in, negative out
+-- Items and their stock movements, from the back office; MIKTAR is positive in, negative out
 
 CREATE TABLE TBL_STOK_MAIN (ID serial PRIMARY KEY, BARKOD varchar(20) UNIQUE, STOKADI varchar(100));
 
