@@ -568,31 +568,6 @@ namespace RenroRa
         #region Fis
 
 
-        public class Fis
-        {
-            public Fis()
-            {
-                ROWS = new List<Row>();
-            }
-
-            public string CARIKODU { get; set; }
-            public double TUTAR { get; set; }
-            public double INDTUTAR { get; set; }
-            public double ARTTUTAR { get; set; }
-            public List<Row> ROWS { get; set; }
-        }
-
-        public class Row
-        {
-            public int PLUNO { get; set; }
-            public string BARKOD { get; set; }
-            public int SATIRNO { get; set; }
-            public double MIKTAR { get; set; }
-            public double TUTAR { get; set; }
-            public double INDTUTAR { get; set; }
-            public double ARTTUTAR { get; set; }
-        }
-
         [WebMethod]
         [SoapHeader("Header")]
         public string GETFIS(string KASAKODU, DateTime BELGETARIHI)
@@ -636,7 +611,7 @@ namespace RenroRa
                 cmd.Dispose();
                 cnn.Close();
 
-                global::RenroRa.Fis f = new global::RenroRa.Fis();
+                Fis f = new Fis();
                 DataRow dr = dt0.Rows[0];
 
                 f.CARIKODU = dr["CARIKODU"].ToString();
@@ -647,7 +622,7 @@ namespace RenroRa
 
                 foreach (DataRow item in dt1.Rows)
                 {
-                    f.ROWS.Add(new global::RenroRa.Row()
+                    f.ROWS.Add(new Row()
                     {
                         PLUNO = Convert.ToInt32(item["PLUNO"]),
                         BARKOD = item["BARKOD"].ToString(),
