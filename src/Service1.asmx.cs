@@ -741,7 +741,7 @@ namespace RenroRa
                 if (ConfigurationManager.AppSettings["CARILERMIKROYAYAZILSIN"] != null && ConfigurationManager.AppSettings["CARILERMIKROYAYAZILSIN"].ToString() == "1")
                 {
 
-                    //Ayarlarda Carileri Mikro Eftiş Cari Tablosuna Yaz dedißimiz için Cari KArť olutur ve Mikro Cari Yaz
+                    //Ayarlarda Carileri Mikro Eftiş Cari Tablosuna Yaz dediğimiz için Cari Kart oluştur ve Mikro Cari Yaz
                        
                     cmd.Parameters.Clear();
                     cmd.CommandText = "SP_CARI_MAIN_LIST";
