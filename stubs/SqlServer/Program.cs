@@ -30,9 +30,9 @@ class Session(Stream stream, NpgsqlDataSource db)
     // Turkish_CI_AS: LCID 0x041F, so varchar comes and goes in code page 1254
     static readonly byte[] Collation = { 0x1F, 0x04, 0xD0, 0x00, 0x00 };
     static readonly Encoding Varchar = Encoding.GetEncoding(1254);
-    readonly MemoryStream o = new();
-    byte[] m;
-    int p;
+    readonly MemoryStream reply = new();
+    byte[] request;
+    int position;
 
     public void Run()
     {
@@ -50,7 +50,7 @@ class Session(Stream stream, NpgsqlDataSource db)
                 }
                 catch (Exception ex) when (ex is not IOException)
                 {
-                    o.SetLength(0);
+                    reply.SetLength(0);
                     Error(ex is PostgresException pg ? pg.MessageText : ex.Message);
                     Done(0xFE, 0x02, 0);
                 }
@@ -70,14 +70,14 @@ class Session(Stream stream, NpgsqlDataSource db)
             stream.ReadExactly(body);
             msg.Write(body);
         } while ((h[1] & 1) == 0);
-        m = msg.ToArray();
+        request = msg.ToArray();
         return h[0];
     }
 
     void Send()
     {
-        var data = o.ToArray();
-        o.SetLength(0);
+        var data = reply.ToArray();
+        reply.SetLength(0);
         byte id = 1;
         for (int off = 0, n; off < data.Length; off += n)
         {
@@ -90,12 +90,12 @@ class Session(Stream stream, NpgsqlDataSource db)
     void PreLoginAck()
     {
         // VERSION 16.0, ENCRYPTION not supported, INSTOPT 0, MARS off
-        o.Write([0, 0, 21, 0, 6, 1, 0, 27, 0, 1, 2, 0, 28, 0, 1, 4, 0, 29, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2, 0, 0]);
+        reply.Write([0, 0, 21, 0, 6, 1, 0, 27, 0, 1, 2, 0, 28, 0, 1, 4, 0, 29, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2, 0, 0]);
     }
 
     void LoginAck()
     {
-        string database = Encoding.Unicode.GetString(m, U16(68), U16(70) * 2);
+        string database = Encoding.Unicode.GetString(request, U16(68), U16(70) * 2);
         EnvChange(1, BVarchar(database), BVarchar("master"));
         EnvChange(7, [5, .. Collation], [0]);
         var ack = new MemoryStream();
@@ -108,25 +108,25 @@ class Session(Stream stream, NpgsqlDataSource db)
 
     void Rpc()
     {
-        p = BitConverter.ToInt32(m, 0);
-        int nameLength = U16(p); p += 2;
+        position = BitConverter.ToInt32(request, 0);
+        int nameLength = U16(position); position += 2;
         string name;
         if (nameLength == 0xFFFF)
         {
-            name = U16(p) == 10 ? "sp_executesql" : throw new NotSupportedException("procedure id " + U16(p));
-            p += 2;
+            name = U16(position) == 10 ? "sp_executesql" : throw new NotSupportedException("procedure id " + U16(position));
+            position += 2;
         }
         else
         {
-            name = Encoding.Unicode.GetString(m, p, nameLength * 2);
-            p += nameLength * 2;
+            name = Encoding.Unicode.GetString(request, position, nameLength * 2);
+            position += nameLength * 2;
         }
-        p += 2;
+        position += 2;
         var args = new List<(string Name, object Value)>();
-        while (p < m.Length)
+        while (position < request.Length)
         {
-            string argName = Encoding.Unicode.GetString(m, p + 1, m[p] * 2).TrimStart('@');
-            p += 1 + m[p] * 2 + 1;
+            string argName = Encoding.Unicode.GetString(request, position + 1, request[position] * 2).TrimStart('@');
+            position += 1 + request[position] * 2 + 1;
             var value = Value();
             if (value != null) args.Add((argName, value));
         }
@@ -167,48 +167,48 @@ class Session(Stream stream, NpgsqlDataSource db)
 
     object Value()
     {
-        byte type = m[p++];
+        byte type = request[position++];
         switch (type)
         {
             case 0x26: case 0x6D: case 0x68: case 0x6F:
-                int length = m[p + 1];
-                p += 2 + length;
-                int at = p - length;
+                int length = request[position + 1];
+                position += 2 + length;
+                int at = position - length;
                 return (type, length) switch
                 {
                     (_, 0) => null,
-                    (0x26, 1) => (int)m[at],
-                    (0x26, 2) => (int)BitConverter.ToInt16(m, at),
-                    (0x26, 4) => BitConverter.ToInt32(m, at),
-                    (0x26, 8) => BitConverter.ToInt64(m, at),
-                    (0x6D, 4) => (double)BitConverter.ToSingle(m, at),
-                    (0x6D, 8) => BitConverter.ToDouble(m, at),
-                    (0x68, _) => m[at] != 0,
+                    (0x26, 1) => (int)request[at],
+                    (0x26, 2) => (int)BitConverter.ToInt16(request, at),
+                    (0x26, 4) => BitConverter.ToInt32(request, at),
+                    (0x26, 8) => BitConverter.ToInt64(request, at),
+                    (0x6D, 4) => (double)BitConverter.ToSingle(request, at),
+                    (0x6D, 8) => BitConverter.ToDouble(request, at),
+                    (0x68, _) => request[at] != 0,
                     (0x6F, 4) => new DateTime(1900, 1, 1).AddDays(U16(at)).AddMinutes(U16(at + 2)),
-                    (0x6F, 8) => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(m, at)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(m, at + 4) / 0.3)),
+                    (0x6F, 8) => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(request, at)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(request, at + 4) / 0.3)),
                     _ => throw new NotSupportedException("TDS type " + type + " of " + length + " bytes"),
                 };
             case 0xA7: case 0xAF: case 0xE7: case 0xEF:
                 var encoding = type < 0xE0 ? Varchar : Encoding.Unicode;
-                bool plp = U16(p) == 0xFFFF;
-                p += 7;
+                bool plp = U16(position) == 0xFFFF;
+                position += 7;
                 if (!plp)
                 {
-                    int n = U16(p);
-                    p += 2;
+                    int n = U16(position);
+                    position += 2;
                     if (n == 0xFFFF) return null;
-                    p += n;
-                    return encoding.GetString(m, p - n, n);
+                    position += n;
+                    return encoding.GetString(request, position - n, n);
                 }
-                if (BitConverter.ToInt64(m, p) == -1) { p += 8; return null; }
+                if (BitConverter.ToInt64(request, position) == -1) { position += 8; return null; }
                 var bytes = new MemoryStream();
-                p += 8;
-                for (int chunk; (chunk = BitConverter.ToInt32(m, p)) > 0; p += chunk)
+                position += 8;
+                for (int chunk; (chunk = BitConverter.ToInt32(request, position)) > 0; position += chunk)
                 {
-                    p += 4;
-                    bytes.Write(m, p, chunk);
+                    position += 4;
+                    bytes.Write(request, position, chunk);
                 }
-                p += 4;
+                position += 4;
                 return encoding.GetString(bytes.ToArray());
             default:
                 throw new NotSupportedException("TDS type " + type);
@@ -236,26 +236,26 @@ class Session(Stream stream, NpgsqlDataSource db)
         long count = 0;
         for (; r.Read(); count++)
         {
-            o.WriteByte(0xD1);
+            reply.WriteByte(0xD1);
             for (int i = 0; i < r.FieldCount; i++)
             {
                 object v = r.GetValue(i);
-                if (v is DBNull) o.Write(kinds[i] == 0xE7 ? [0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF] : [0]);
-                else if (kinds[i] == 0x26) o.Write(v is long l ? [8, .. BitConverter.GetBytes(l)] : [4, .. BitConverter.GetBytes(Convert.ToInt32(v))]);
-                else if (kinds[i] == 0x6D) o.Write([8, .. BitConverter.GetBytes(Convert.ToDouble(v))]);
-                else if (kinds[i] == 0x68) o.Write([1, (byte)((bool)v ? 1 : 0)]);
+                if (v is DBNull) reply.Write(kinds[i] == 0xE7 ? [0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF] : [0]);
+                else if (kinds[i] == 0x26) reply.Write(v is long l ? [8, .. BitConverter.GetBytes(l)] : [4, .. BitConverter.GetBytes(Convert.ToInt32(v))]);
+                else if (kinds[i] == 0x6D) reply.Write([8, .. BitConverter.GetBytes(Convert.ToDouble(v))]);
+                else if (kinds[i] == 0x68) reply.Write([1, (byte)((bool)v ? 1 : 0)]);
                 else if (kinds[i] == 0x6F)
                 {
                     var d = (DateTime)v;
-                    o.Write([8, .. BitConverter.GetBytes((d.Date - new DateTime(1900, 1, 1)).Days),
+                    reply.Write([8, .. BitConverter.GetBytes((d.Date - new DateTime(1900, 1, 1)).Days),
                         .. BitConverter.GetBytes((uint)Math.Round(d.TimeOfDay.TotalMilliseconds * 0.3))]);
                 }
                 else
                 {
                     var s = Encoding.Unicode.GetBytes(Convert.ToString(v));
-                    o.Write(BitConverter.GetBytes((long)s.Length));
-                    if (s.Length > 0) o.Write([.. BitConverter.GetBytes(s.Length), .. s]);
-                    o.Write(BitConverter.GetBytes(0));
+                    reply.Write(BitConverter.GetBytes((long)s.Length));
+                    if (s.Length > 0) reply.Write([.. BitConverter.GetBytes(s.Length), .. s]);
+                    reply.Write(BitConverter.GetBytes(0));
                 }
             }
         }
@@ -276,20 +276,20 @@ class Session(Stream stream, NpgsqlDataSource db)
 
     void Done(byte token, ushort status, long count)
     {
-        o.WriteByte(token);
-        o.Write(BitConverter.GetBytes(status));
-        o.Write([0, 0]);
-        o.Write(BitConverter.GetBytes(count));
+        reply.WriteByte(token);
+        reply.Write(BitConverter.GetBytes(status));
+        reply.Write([0, 0]);
+        reply.Write(BitConverter.GetBytes(count));
     }
 
     void Token(byte token, byte[] data, bool withLength = true)
     {
-        o.WriteByte(token);
-        if (withLength) o.Write(BitConverter.GetBytes((ushort)data.Length));
-        o.Write(data);
+        reply.WriteByte(token);
+        if (withLength) reply.Write(BitConverter.GetBytes((ushort)data.Length));
+        reply.Write(data);
     }
 
     static byte[] BVarchar(string s) => [(byte)s.Length, .. Encoding.Unicode.GetBytes(s)];
 
-    int U16(int at) => BitConverter.ToUInt16(m, at);
+    int U16(int at) => BitConverter.ToUInt16(request, at);
 }
